@@ -1,53 +1,148 @@
-// Stand-in for the BepInEx 5 mod loader (BepInEx.dll), the .cfg settings file: only the members this plugin and its host call. Not BepInEx's code.
+// Stand-in for the BepInEx 5 mod loader (BepInEx.dll), config part: only the members this plugin and its host call. Not BepInEx's code.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using BepInEx.Logging;
 
 namespace BepInEx.Configuration
 {
-    // A plain text settings file: "[Section]" lines, "# comment" lines and "key = value" lines.
-    public class ConfigFile
+    public sealed class ConfigDefinition
     {
-        internal static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
+        public string Section { get; internal set; }
+        public string Key { get; internal set; }
+    }
 
-        // Bound entries by definition, and in bind order for saving.
-        private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
-        private readonly List<ConfigEntryBase> _bindOrder = new List<ConfigEntryBase>();
-
-        // Values read from the file that no entry has claimed yet; written back on Save.
-        private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
-
-        // Set while Reload applies values, so the file is saved once at the end, not per change.
-        private bool _reloading;
-        private bool _changedWhileReloading;
-
-        public ConfigFile(string configPath, bool saveOnInit)
+    // A setting's comment and optional value limit.
+    public class ConfigDescription
+    {
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            if (configPath == null)
-            {
-                throw new ArgumentNullException(nameof(configPath));
-            }
-            ConfigFilePath = Path.GetFullPath(configPath);
+            Description = description ?? "";
+            AcceptableValues = acceptableValues;
+        }
 
-            if (File.Exists(ConfigFilePath))
+        public string Description { get; }
+        public AcceptableValueBase AcceptableValues { get; }
+    }
+
+    // Limits the values a setting accepts.
+    public abstract class AcceptableValueBase
+    {
+        public abstract object Clamp(object value);
+        public abstract string ToDescriptionString();
+    }
+
+    // Accepts values from min to max inclusive.
+    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    {
+        private readonly T _min, _max;
+
+        public AcceptableValueRange(T minValue, T maxValue)
+        {
+            _min = minValue;
+            _max = maxValue;
+        }
+
+        public override object Clamp(object value)
+        {
+            return _min.CompareTo(value) > 0 ? _min : _max.CompareTo(value) < 0 ? _max : value;
+        }
+
+        public override string ToDescriptionString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "# Acceptable value range: From {0} to {1}", _min, _max);
+        }
+    }
+
+    public class SettingChangedEventArgs : EventArgs
+    {
+        public ConfigEntryBase ChangedSetting { get; internal set; }
+    }
+
+    // One bound setting, without its value type.
+    public abstract class ConfigEntryBase
+    {
+        public ConfigFile ConfigFile { get; internal set; }
+        public ConfigDefinition Definition { get; internal set; }
+        public ConfigDescription Description { get; internal set; }
+        public Type SettingType { get; internal set; }
+        public object DefaultValue { get; internal set; }
+        public abstract object BoxedValue { get; set; }
+    }
+
+    // One bound setting of type T.
+    public sealed class ConfigEntry<T> : ConfigEntryBase
+    {
+        private T _value;
+
+        // Clamped; a real change raises SettingChanged (and may save).
+        public T Value
+        {
+            get { return _value; }
+            set
             {
-                Reload();
-            }
-            else if (saveOnInit)
-            {
-                Save();
+                T old = _value;
+                Load(value);
+                if (!Equals(old, _value))
+                {
+                    ConfigFile.OnSettingChanged(this);
+                }
             }
         }
 
-        public string ConfigFilePath { get; }
+        public override object BoxedValue
+        {
+            get { return _value; }
+            set { Value = (T)value; }
+        }
+
+        // Sets the value, clamped, raising nothing.
+        internal void Load(object value)
+        {
+            _value = (T)(Description.AcceptableValues?.Clamp(value) ?? value);
+        }
+    }
+
+    // A .cfg file: "[Section]", "# comment" and "key = value" lines.
+    public class ConfigFile
+    {
+        private readonly string _path;
+
+        // Bound entries; only ever added to, so they list in bind order.
+        private readonly Dictionary<(string, string), ConfigEntryBase> _entries = new Dictionary<(string, string), ConfigEntryBase>();
+
+        // Values read but not yet bound; written back on Save.
+        private readonly Dictionary<(string, string), string> _orphans = new Dictionary<(string, string), string>();
+
+        public ConfigFile(string configPath, bool saveOnInit)
+        {
+            _path = Path.GetFullPath(configPath);
+            if (saveOnInit && !File.Exists(_path))
+            {
+                Save();
+            }
+            string section = "";
+            foreach (string raw in File.Exists(_path) ? File.ReadAllLines(_path) : new string[0])
+            {
+                string line = raw.Trim();
+                int equals = line.IndexOf('=');
+                if (line.StartsWith('[') && line.EndsWith(']'))
+                {
+                    section = line.Substring(1, line.Length - 2);
+                }
+                else if (!line.StartsWith('#') && equals > 0)
+                {
+                    _orphans[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
+                }
+            }
+        }
 
         // When true, each Bind and each changed value rewrites the file.
         public bool SaveOnConfigSet { get; set; } = true;
 
-        // Raised with this file as sender whenever a bound value changes.
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -55,38 +150,28 @@ namespace BepInEx.Configuration
             return Bind(section, key, defaultValue, new ConfigDescription(description));
         }
 
-        // Returns the existing entry if this section and key are already bound. A new entry takes
-        // the file's saved value, if there is one that parses.
+        // Same section and key, same entry. A new one takes the saved value if it parses.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!ValueText.IsSupported(typeof(T)))
+            if (_entries.TryGetValue((section, key), out var existing))
             {
-                throw new ArgumentException("Type " + typeof(T).Name + " is not supported by this config stand-in (bool, int, float, string only).");
+                return (ConfigEntry<T>)existing;
             }
-
-            var definition = new ConfigDefinition(section, key);
-            ConfigEntryBase existing;
-            if (_entries.TryGetValue(definition, out existing))
+            var entry = new ConfigEntry<T>
             {
-                var typed = existing as ConfigEntry<T>;
-                if (typed == null)
-                {
-                    throw new InvalidOperationException("Setting " + definition + " is already bound as " + existing.SettingType.Name + ", not " + typeof(T).Name + ".");
-                }
-                return typed;
-            }
-
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
-            string saved;
-            if (_orphans.TryGetValue(definition, out saved))
+                ConfigFile = this,
+                Definition = new ConfigDefinition { Section = section, Key = key },
+                Description = configDescription ?? new ConfigDescription(""),
+                SettingType = typeof(T),
+                DefaultValue = defaultValue
+            };
+            entry.Load(defaultValue);
+            var converter = TypeDescriptor.GetConverter(typeof(T));
+            if (_orphans.Remove((section, key), out string saved) && converter.IsValid(saved))
             {
-                entry.LoadSerializedValue(saved);
-                _orphans.Remove(definition);
+                entry.Load(converter.ConvertFromInvariantString(saved));
             }
-
-            _entries.Add(definition, entry);
-            _bindOrder.Add(entry);
-
+            _entries.Add((section, key), entry);
             if (SaveOnConfigSet)
             {
                 Save();
@@ -94,175 +179,44 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        // Writes every bound entry and every orphaned value, sections in ordinal order.
+        // Sections in ordinal order; in each, the entries, then unbound values by key.
         public void Save()
         {
-            string directory = Path.GetDirectoryName(ConfigFilePath);
-            if (!string.IsNullOrEmpty(directory))
+            var text = new StringBuilder("## Settings file was created by plugin\n");
+            foreach (string section in _entries.Keys.Concat(_orphans.Keys).Select(k => k.Item1).Distinct().OrderBy(s => s, StringComparer.Ordinal))
             {
-                Directory.CreateDirectory(directory);
-            }
-
-            var sections = new SortedSet<string>(StringComparer.Ordinal);
-            foreach (ConfigEntryBase entry in _bindOrder)
-            {
-                sections.Add(entry.Definition.Section);
-            }
-            foreach (ConfigDefinition definition in _orphans.Keys)
-            {
-                sections.Add(definition.Section);
-            }
-
-            var text = new StringBuilder();
-            text.Append("## Settings file was created by plugin\n");
-            foreach (string section in sections)
-            {
-                text.Append('\n');
-                text.Append('[').Append(section).Append("]\n");
-
-                foreach (ConfigEntryBase entry in _bindOrder)
+                text.Append("\n[" + section + "]\n");
+                foreach (ConfigEntryBase entry in _entries.Values.Where(e => e.Definition.Section == section))
                 {
-                    if (entry.Definition.Section != section)
-                    {
-                        continue;
-                    }
-                    text.Append('\n');
-                    string description = entry.Description.Description;
-                    if (!string.IsNullOrEmpty(description))
-                    {
-                        text.Append("## ").Append(description.Replace("\r", "").Replace("\n", "\n## ")).Append('\n');
-                    }
-                    text.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
-                    text.Append("# Default value: ").Append(ValueText.ToText(entry.DefaultValue, entry.SettingType)).Append('\n');
+                    string description = entry.Description.Description.Replace("\r", "").Replace("\n", "\n## ");
                     AcceptableValueBase range = entry.Description.AcceptableValues;
-                    if (range != null)
-                    {
-                        string rangeText = range.ToDescriptionString();
-                        if (!string.IsNullOrEmpty(rangeText))
-                        {
-                            text.Append(rangeText).Append('\n');
-                        }
-                    }
-                    text.Append(entry.Definition.Key).Append(" = ").Append(entry.GetSerializedValue()).Append('\n');
+                    text.Append(description == "" ? "\n" : "\n## " + description + "\n")
+                        .Append("# Setting type: " + entry.SettingType.Name + "\n# Default value: " + ToText(entry.DefaultValue) + "\n")
+                        .Append(range == null ? "" : range.ToDescriptionString() + "\n")
+                        .Append(entry.Definition.Key + " = " + ToText(entry.BoxedValue) + "\n");
                 }
-
-                // Orphans after the bound entries, by key so the output is stable.
-                IEnumerable<ConfigDefinition> orphans = _orphans.Keys
-                    .Where(d => d.Section == section)
-                    .OrderBy(d => d.Key, StringComparer.Ordinal);
-                bool first = true;
-                foreach (ConfigDefinition definition in orphans)
-                {
-                    if (first)
-                    {
-                        text.Append('\n');
-                        first = false;
-                    }
-                    text.Append(definition.Key).Append(" = ").Append(_orphans[definition]).Append('\n');
-                }
+                string rest = string.Concat(_orphans.Where(o => o.Key.Item1 == section)
+                    .OrderBy(o => o.Key.Item2, StringComparer.Ordinal).Select(o => o.Key.Item2 + " = " + o.Value + "\n"));
+                text.Append(rest == "" ? "" : "\n" + rest);
             }
-
-            File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            File.WriteAllText(_path, text.ToString());
         }
 
-        // Re-reads the file. Bound entries take their stored values through Value (raising
-        // SettingChanged for those that change); the rest are kept as orphans. If anything
-        // changed, the file is saved once at the end (when SaveOnConfigSet).
-        public void Reload()
-        {
-            Dictionary<ConfigDefinition, string> values = Read(ConfigFilePath);
-            _orphans.Clear();
-            _reloading = true;
-            _changedWhileReloading = false;
-            try
-            {
-                foreach (KeyValuePair<ConfigDefinition, string> pair in values)
-                {
-                    ConfigEntryBase entry;
-                    if (_entries.TryGetValue(pair.Key, out entry))
-                    {
-                        entry.SetSerializedValue(pair.Value);
-                    }
-                    else
-                    {
-                        _orphans[pair.Key] = pair.Value;
-                    }
-                }
-            }
-            finally
-            {
-                _reloading = false;
-            }
-
-            // Values clamped or changed on the way in are written back, once.
-            if (_changedWhileReloading && SaveOnConfigSet)
-            {
-                Save();
-            }
-        }
-
-        // Called by ConfigEntry<T> after its value changed.
         internal void OnSettingChanged(ConfigEntryBase changedSetting)
         {
-            EventHandler<SettingChangedEventArgs> handlers = SettingChanged;
-            if (handlers != null)
-            {
-                var args = new SettingChangedEventArgs(changedSetting);
-                // Like BepInEx, a failing handler is logged and does not stop the others.
-                foreach (EventHandler<SettingChangedEventArgs> handler in handlers.GetInvocationList())
-                {
-                    try
-                    {
-                        handler(this, args);
-                    }
-                    catch (Exception e)
-                    {
-                        Log.LogError(e);
-                    }
-                }
-            }
-
-            if (_reloading)
-            {
-                _changedWhileReloading = true;
-            }
-            else if (SaveOnConfigSet)
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs { ChangedSetting = changedSetting });
+            if (SaveOnConfigSet)
             {
                 Save();
             }
         }
 
-        // Raw "key = value" strings by (section, key); later duplicates win.
-        private static Dictionary<ConfigDefinition, string> Read(string path)
+        // Invariant text of a bool, int, float or string.
+        private static string ToText(object value)
         {
-            var values = new Dictionary<ConfigDefinition, string>();
-            string section = "";
-            foreach (string rawLine in File.ReadAllLines(path))
-            {
-                string line = rawLine.Trim();
-                if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
-                {
-                    continue;
-                }
-                if (line.StartsWith("[", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal))
-                {
-                    section = line.Substring(1, line.Length - 2);
-                    continue;
-                }
-                int equals = line.IndexOf('=');
-                if (equals < 0)
-                {
-                    continue;
-                }
-                string key = line.Substring(0, equals).Trim();
-                string value = line.Substring(equals + 1).Trim();
-                if (key.Length == 0)
-                {
-                    continue;
-                }
-                values[new ConfigDefinition(section, key)] = value;
-            }
-            return values;
+            string text = Convert.ToString(value, CultureInfo.InvariantCulture);
+            return value is bool ? text.ToLowerInvariant() : text;
         }
     }
 }

@@ -6,12 +6,12 @@ namespace BepInEx.Logging
     // A named log source. Every message goes to Console.Out as one line.
     public class ManualLogSource
     {
+        private readonly string _source;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _source = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data)
         {
@@ -31,7 +31,7 @@ namespace BepInEx.Logging
         // Prints "[Level  :Source] data", with the level padded to 7 characters.
         private void Write(string level, object data)
         {
-            Console.Out.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+            Console.Out.WriteLine("[" + level.PadRight(7) + ":" + _source + "] " + data);
         }
     }
 }

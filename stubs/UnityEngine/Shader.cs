@@ -145,15 +145,17 @@ namespace UnityEngine
 
     public class AssetBundle : Object
     {
-        private readonly Dictionary<string, byte[]> assets = new Dictionary<string, byte[]>();
+        private readonly Dictionary<string, byte[]> assets;
         private readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
+
+        private AssetBundle(Dictionary<string, byte[]> assets) { this.assets = assets; }
 
         /// <summary>Null, as in Unity, for a missing file or one that is not a bundle.</summary>
         public static AssetBundle LoadFromFile(string path)
         {
             try
             {
-                var bundle = new AssetBundle { name = Path.GetFileName(path) };
+                var assets = new Dictionary<string, byte[]>();
                 using (ZipArchive zip = ZipFile.OpenRead(path))
                 {
                     foreach (ZipArchiveEntry entry in zip.Entries.Where(e => e.Name.Length > 0))
@@ -161,11 +163,11 @@ namespace UnityEngine
                         using (var content = new MemoryStream())
                         {
                             entry.Open().CopyTo(content);
-                            bundle.assets[entry.FullName.Replace('\\', '/').ToLowerInvariant()] = content.ToArray();
+                            assets[entry.FullName.Replace('\\', '/').ToLowerInvariant()] = content.ToArray();
                         }
                     }
                 }
-                return bundle;
+                return new AssetBundle(assets) { name = Path.GetFileName(path) };
             }
             catch (Exception e) when (e is IOException || e is InvalidDataException || e is UnauthorizedAccessException)
             {
