@@ -106,7 +106,8 @@ namespace Example
         {
             var seen = new HashSet<GameObject>(Afterimages());
             int spawned = 0;
-            for (int frame = 0; frame < Math.Round(seconds / FrameTime); frame++)
+            double frames = Math.Round(seconds / FrameTime);
+            for (int frame = 0; frame < frames; frame++)
             {
                 Frame(state);
                 spawned += Afterimages().Count(seen.Add);

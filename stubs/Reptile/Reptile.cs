@@ -29,7 +29,7 @@ namespace Reptile
         public bool boosting;
         private Vector3 lastPosition;
         private float totalSpeed;
-        private int lastUpdateFrame = -1;
+        private bool updatedBefore;
 
         public float GetTotalSpeed() => totalSpeed;
 
@@ -41,9 +41,9 @@ namespace Reptile
         public void UpdatePlayer()
         {
             Vector3 position = transform.position;
-            totalSpeed = lastUpdateFrame >= 0 && Time.deltaTime > 0f ? (position - lastPosition).magnitude / Time.deltaTime : 0f;
+            totalSpeed = updatedBefore && Time.deltaTime > 0f ? (position - lastPosition).magnitude / Time.deltaTime : 0f;
             lastPosition = position;
-            lastUpdateFrame = Time.frameCount;
+            updatedBefore = true;
         }
     }
 
