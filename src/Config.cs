@@ -31,7 +31,7 @@ namespace Plugin
         {
             EnsureConfigDirectory();
 
-            const string ImprovementsSection = "Afterimages";
+            const string AfterimagesSection = "Afterimages";
             const string OptimizationSection  = "Optimization";
 
             // This shares the "Afterimage: Speed" section with the Speed state's own entries, so
@@ -43,13 +43,13 @@ namespace Plugin
                 "Minimum speed (world units/s) for the Speed state");
 
             FixPersistentAfterimages = config.Bind(
-                ImprovementsSection,
+                AfterimagesSection,
                 "FixPersistentAfterimages",
                 true,
                 "Keep afterimages expiring when their source character visual is destroyed");
 
             CaptureMoveStyleMeshes = config.Bind(
-                ImprovementsSection,
+                AfterimagesSection,
                 "CaptureMoveStyleMeshes",
                 false,
                 "Include enabled movestyle prop renderers in afterimages");
