@@ -457,7 +457,7 @@ namespace Plugin
 				AddRendererCandidates(visual.root.gameObject, visual.root, isCharacterHierarchy: true, isMoveStyleRoot: false, detected);
 
 			if (mainRenderer != null)
-				AddRendererCandidate(mainRenderer, isCharacterMesh: mainRenderer != null, isMoveStyleMesh: false, visual.root, detected);
+				AddRendererCandidate(mainRenderer, isCharacterMesh: true, isMoveStyleMesh: false, visual.root, detected);
 
 			foreach (GameObject root in GetMoveStyleRoots(visual.moveStyleProps))
 				AddRendererCandidates(root, visual.root, isCharacterHierarchy: false, isMoveStyleRoot: true, detected);
