@@ -208,6 +208,7 @@ namespace UnityEngine
         internal MonoBehaviour Owner;
         internal int ResumeFrame;
         internal double ResumeTime;
+        internal bool Stopped;
     }
 
     public sealed class WaitForSeconds
@@ -219,7 +220,8 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        // Every running coroutine of every behaviour, in the order they started.
+        // Every coroutine of every behaviour, in the order they started; stopped ones leave it at
+        // the next frame step.
         private static readonly List<Coroutine> Running = new List<Coroutine>();
 
         /// <summary>Runs the routine at once up to its first yield, as Unity does.</summary>
@@ -234,10 +236,10 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine coroutine)
         {
             if (coroutine != null && coroutine.Owner == this)
-                Running.Remove(coroutine);
+                coroutine.Stopped = true;
         }
 
-        public void StopAllCoroutines() => Running.RemoveAll(c => c.Owner == this);
+        public void StopAllCoroutines() => Running.ForEach(c => c.Stopped |= c.Owner == this);
 
         protected override void OnDestroyed()
         {
@@ -249,7 +251,7 @@ namespace UnityEngine
         {
             if (!coroutine.Routine.MoveNext())
             {
-                Running.Remove(coroutine);
+                coroutine.Stopped = true;
                 return;
             }
 
@@ -266,9 +268,10 @@ namespace UnityEngine
         public static void Step(float deltaTime)
         {
             Time.Advance(deltaTime);
+            Running.RemoveAll(c => c.Stopped);
             foreach (Coroutine coroutine in Running.ToArray())
             {
-                if (!Running.Contains(coroutine) || coroutine.Owner == null || !coroutine.Owner.gameObject.activeInHierarchy)
+                if (coroutine.Stopped || coroutine.Owner == null || !coroutine.Owner.gameObject.activeInHierarchy)
                     continue;
                 if (Time.frameCount >= coroutine.ResumeFrame && Time.Elapsed >= coroutine.ResumeTime - 1e-6)
                     Resume(coroutine);
